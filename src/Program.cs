@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Diagnostics;
 using System.Media;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace SCI_Narrate
@@ -32,6 +33,8 @@ namespace SCI_Narrate
         private static string log_file_SCI = "print.txt";      // Text filename, (Parses with Punc).
         private static string path = System.IO.Directory.GetCurrentDirectory();    // Current working directory.
         // Define the event handlers. The source code assumes the Changed event will be triggered whenever there is a change in the indicated file.
+        // Events arrive on pool threads; one handler runs at a time, so runs never share the flag or clips.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void OnChanged(object source, FileSystemEventArgs e)
         {
             // Each file write raises Changed twice, so the flag flips on every event and only
@@ -77,10 +80,10 @@ namespace SCI_Narrate
                 WebClient webClient = new WebClient();
                 // For each line, enter it into Google Translate API
                 x = 0;
-                foreach (string message in lines)
+                foreach (string line in lines)
                 {
-                    message.Replace(" ", "+");
-                    message.Replace("\"", "");
+                    // Quotes are dropped; each piece is escaped where its address is built, spaces as "+".
+                    string message = line.Replace("\"", "");
                     // The text is broken at full stops, exclamation marks and newlines so each
                     // request stays short. For example, "Hi. Go!" gives "Hi", " Go" and an empty
                     // piece.
@@ -96,7 +99,7 @@ namespace SCI_Narrate
                             foreach (string s in sents)
                             {
                                 if (s.Length == 0) continue;
-                                url = "http://translate.google.com/translate_tts?ie=UTF-8&tl=en&q=" + s;
+                                url = "http://translate.google.com/translate_tts?ie=UTF-8&tl=en&q=" + WebUtility.UrlEncode(s);
                                 try
                                 {
                                     // File names restart at output0 on every run of the handler,
@@ -116,7 +119,7 @@ namespace SCI_Narrate
                         }
                         else if (sent.Length != 0)
                         {
-                            url = "http://translate.google.com/translate_tts?ie=UTF-8&tl=en&q=" + sent;
+                            url = "http://translate.google.com/translate_tts?ie=UTF-8&tl=en&q=" + WebUtility.UrlEncode(sent);
                             try
                             {
                                 webClient.DownloadFile(url, path + "\\output" + x + ".mp3");

@@ -68,23 +68,24 @@ start_and_enter() {
 }
 
 # Both narrate checks share one run of stubs/narrate.sh: the second overwrites the same print.txt.
+# The second change comes while the first is still being narrated: it must wait for it.
 narrate_and_play() {
     start env TTS_PORT=$(free_port) bash "$root/stubs/narrate.sh" || return 1
-    overwrite $'Hello there. How are you!\nFine thanks'
-    poll lines out '^playing ' 3 && poll eval '[ -s output0.wav ] && [ -s output1.wav ] && [ -s output2.wav ]' &&
-    [ "$(grep -o 'q=[^ ]*' err)" = $'q=Hello%20there\nq=%20How%20are%20you\nq=Fine%20thanks' ] &&
-    [ "$(grep '^playing ' out)" = "playing $dir/output0.mp3
-playing $dir/output1.mp3
-playing $dir/output2.mp3" ]
+    overwrite $'Hello there. How are you!\n"Fish" & chips #1 + tea'
+    overwrite $'Hello there. How are you!\n"Fish" & chips #1 + tea'
+    poll lines out '^playing ' 6 && poll eval '[ -s output0.wav ] && [ -s output1.wav ] && [ -s output2.wav ]' &&
+    q=$'q=Hello+there\nq=+How+are+you\nq=Fish+%26+chips+%231+%2B+tea'
+    [ "$(grep -o 'q=[^ ]*' err)" = "$q"$'\n'"$q" ] &&
+    [ "$(tail -n +3 out)" = "$(printf "playing $dir/output%s.mp3\n" 0 1 2 0 1 2)" ]
 }
 
 pieces_are_split() {
     overwrite $'This sentence goes on for quite a while, so that it passes one hundred characters, and then it is split.\nYes, this one is short!\nOne..Two'
-    poll lines out '^playing ' 9 && poll eval '[ -s output5.wav ]' && stop &&
-    [ "$(grep -o 'q=[^ ]*' err | tail -n +4)" = 'q=This%20sentence%20goes%20on%20for%20quite%20a%20while
-q=%20so%20that%20it%20passes%20one%20hundred%20characters
-q=%20and%20then%20it%20is%20split
-q=Yes,%20this%20one%20is%20short
+    poll lines out '^playing ' 12 && poll eval '[ -s output5.wav ]' && stop &&
+    [ "$(grep -o 'q=[^ ]*' err | tail -n +7)" = 'q=This+sentence+goes+on+for+quite+a+while
+q=+so+that+it+passes+one+hundred+characters
+q=+and+then+it+is+split
+q=Yes%2C+this+one+is+short
 q=One
 q=Two' ]
 }
@@ -94,8 +95,8 @@ failed_download() {
     cp "$root/stubs/madplay.exe" .
     overwrite 'Hello there. How are you!'
     poll lines out '^playing ' 2 && stop &&
-    [ "$(tail -n +3 out)" = "Failed to download: http://translate.google.com/translate_tts?ie=UTF-8&tl=en&q=Hello there
-Failed to download: http://translate.google.com/translate_tts?ie=UTF-8&tl=en&q= How are you
+    [ "$(tail -n +3 out)" = "Failed to download: http://translate.google.com/translate_tts?ie=UTF-8&tl=en&q=Hello+there
+Failed to download: http://translate.google.com/translate_tts?ie=UTF-8&tl=en&q=+How+are+you
 playing $dir/output0.mp3
 playing $dir/output1.mp3" ]
 }
