@@ -132,6 +132,7 @@ namespace SCI_Narrate
                         }
                     }
                 }
+                webClient.Dispose();
                 // Play final audio files in order -
                 i = 0;
 
@@ -171,6 +172,7 @@ namespace SCI_Narrate
             }
             catch
             {
+                Console.WriteLine("Failed to play: {0}", arguments);
             }
         }
     }
