@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Diagnostics;
-using System.Media;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
@@ -63,7 +62,7 @@ namespace SCI_Narrate
                     catch
                     {
                         attempts--;
-                        System.Threading.Thread.Sleep(250); // Slows down our attempts a bit.  (4 times per second)
+                        Thread.Sleep(250); // Slows down our attempts a bit.  (4 times per second)
                     }
                 }
                 // A successful open sets attempts to -1, so 0 here means all five tries failed.
@@ -134,8 +133,6 @@ namespace SCI_Narrate
                 }
                 webClient.Dispose();
                 // Play final audio files in order -
-                i = 0;
-
                 // Clips play one at a time, numbered from 0 to x-1, because each player call waits
                 // for the last to finish.
                 for (i = 0; i < x; i++)
@@ -154,7 +151,7 @@ namespace SCI_Narrate
             startInfo.CreateNoWindow = false;
             // With shell execute off, the exe is started directly from the working directory path.
             startInfo.UseShellExecute = false;
-            startInfo.FileName = (path + "\\madplay.exe");
+            startInfo.FileName = path + "\\madplay.exe";
 
             // Hidden to ensure no pressing of keys disrupt playback.
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
